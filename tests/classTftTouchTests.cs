@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace tft_board_flash_prog
+{
+    // Needs the stand-in board on /tmp/ttyTFT: run under stubs/run. The tests share the class's
+    // static port, so they stay in this one class and each closes the port at its end.
+    public class classTftTouchTests : IDisposable
+    {
+        const string Port = "/tmp/ttyTFT";
+        const string Capture = "/tmp/ttyTFT.bin";
+
+        public classTftTouchTests()
+        {
+            File.WriteAllBytes(Capture, new byte[0]);
+            classTftTouch.usb_initialize();
+        }
+
+        public void Dispose()
+        {
+            classTftTouch.transmit_timer.Stop();
+            classTftTouch.puerto.Close();
+        }
+
+        [Fact]
+        public void StartWritesFileAsPaddedPages()
+        {
+            byte[] file = Enumerable.Range(0, 700).Select(i => (byte)(i % 251 + 1)).ToArray();
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, file);
+
+            AppDomain.CurrentDomain.ExecuteAssembly(typeof(classTftTouch).Assembly.Location, new[] { Port, path });
+
+            Assert.Equal(file.Concat(new byte[260]).ToArray(), File.ReadAllBytes(Capture));
+        }
+
+        [Fact]
+        public void EmptyPortNameShowsMessageAndReturnsFalse()
+        {
+            var closer = new System.Windows.Forms.Timer { Interval = 200 };
+            closer.Tick += (s, e) => { if (Application.OpenForms.Count > 0) Application.OpenForms[0].Close(); };
+            closer.Start();
+
+            Assert.False(classTftTouch.puerto_initialize(""));
+            closer.Stop();
+        }
+    }
+}
