@@ -143,7 +143,8 @@ namespace tft_board_flash_prog
             if (puerto.BytesToRead >= 64)
                 puerto.Read(usb_rx_buffer, 0, 64);
             // Whatever is left in the port buffer is dropped, so the next answer starts at byte 0.
-            puerto.ReadExisting();//vacía el rx buffer
+            if (puerto.BytesToRead > 0)
+                puerto.ReadExisting();//vacía el rx buffer
             //calcular cecksum
             int checksum2 = 0;
             for (int i = 0; i < 62; i++)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -46,6 +47,27 @@ namespace tft_board_flash_prog
 
             Assert.False(classTftTouch.puerto_initialize(""));
             closer.Stop();
+        }
+
+        [Fact]
+        public void TransmitTimerPollsEvery200msOnlyWhilePortIsFree()
+        {
+            Assert.True(classTftTouch.puerto_initialize(Port));
+            classTftTouch.transmit_timer.Start();
+            Thread.Sleep(1100);
+            classTftTouch.transmit_timer.Stop();
+            Thread.Sleep(300);
+
+            long sent = new FileInfo(Capture).Length;
+            Assert.True(sent >= 3 * 64 && sent % 64 == 0, sent + " bytes sent");
+            Assert.False(classTftTouch.com_port_busy);
+
+            File.WriteAllBytes(Capture, new byte[0]);
+            classTftTouch.com_port_busy = true;
+            classTftTouch.transmit_timer.Start();
+            Thread.Sleep(500);
+            classTftTouch.transmit_timer.Stop();
+            Assert.Equal(0, new FileInfo(Capture).Length);
         }
     }
 }
