@@ -91,6 +91,7 @@ namespace tft_board_flash_prog
             
             if (!puerto.IsOpen)
                 puerto.Open();
+            checksum((byte)USB_TX_BUFFER_LENGH);
             puerto.Write(usb_tx_buffer, 0, USB_TX_BUFFER_LENGH);
 
             // The answer is read 50 ms after sending; the handler stops this timer, so it fires

@@ -69,5 +69,23 @@ namespace tft_board_flash_prog
             classTftTouch.transmit_timer.Stop();
             Assert.Equal(0, new FileInfo(Capture).Length);
         }
+
+        [Fact]
+        public void SendCmdAddsChecksumAndReadsAnswer()
+        {
+            Assert.True(classTftTouch.puerto_initialize(Port));
+            classTftTouch.usb_tx_buffer[0] = 200;
+            classTftTouch.usb_tx_buffer[1] = 100;
+
+            classTftTouch.Send_Cmd();
+            for (int i = 0; i < 300 && classTftTouch.com_port_busy; i++)
+                Thread.Sleep(10);
+
+            byte[] sent = File.ReadAllBytes(Capture);
+            Assert.Equal(64, sent.Length);
+            Assert.Equal(new byte[] { 44, 1 }, sent.Skip(62).ToArray());
+            Assert.Equal(sent, classTftTouch.usb_rx_buffer);
+            Assert.Equal(0, classTftTouch.usb_tx_buffer[0]);
+        }
     }
 }
