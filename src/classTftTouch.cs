@@ -140,9 +140,17 @@ namespace tft_board_flash_prog
 
         static void Read_answer_from_Xmega()
         {
-            //toma el mensaje del buffer del puerto, si hay suficientes bytes
-            if (puerto.BytesToRead >= 64)
-                puerto.Read(usb_rx_buffer, 0, 64);
+            //toma el mensaje del buffer del puerto; si aún faltan bytes los espera, hasta ReadTimeout
+            try
+            {
+                for (int received = 0; received < 64; )
+                    received += puerto.Read(usb_rx_buffer, received, 64 - received);
+            }
+            catch (TimeoutException)
+            {
+                // No whole answer came: nothing of the previous one is left to be taken for this one.
+                Array.Clear(usb_rx_buffer, 0, 64);
+            }
             // Whatever is left in the port buffer is dropped, so the next answer starts at byte 0.
             if (puerto.BytesToRead > 0)
                 puerto.ReadExisting();//vacía el rx buffer

@@ -77,6 +77,7 @@ namespace tft_board_flash_prog
             classTftTouch.usb_tx_buffer[0] = 200;
             classTftTouch.usb_tx_buffer[1] = 100;
 
+            // The stand-in sends the answer's second half 100 ms later, after the 50 ms read starts.
             classTftTouch.Send_Cmd();
             for (int i = 0; i < 300 && classTftTouch.com_port_busy; i++)
                 Thread.Sleep(10);
