@@ -85,14 +85,24 @@ namespace tft_board_flash_prog
         
         public static void Send_Cmd()
         {
-            // Set before writing so the 200 ms timer skips sending; it is cleared only after the
-            // answer is read.
+            // Set before writing so the 200 ms timer skips sending; it is cleared after the answer
+            // is read, or when the write fails.
             com_port_busy = true;
             
-            if (!puerto.IsOpen)
-                puerto.Open();
-            checksum((byte)USB_TX_BUFFER_LENGH);
-            puerto.Write(usb_tx_buffer, 0, USB_TX_BUFFER_LENGH);
+            try
+            {
+                if (!puerto.IsOpen)
+                    puerto.Open();
+                checksum((byte)USB_TX_BUFFER_LENGH);
+                puerto.Write(usb_tx_buffer, 0, USB_TX_BUFFER_LENGH);
+            }
+            catch
+            {
+                // No answer will come to clear the flag, and the timer drops the exception: clear it
+                // here so that the next tick sends again.
+                com_port_busy = false;
+                throw;
+            }
 
             // The answer is read 50 ms after sending; the handler stops this timer, so it fires
             // once per send.
