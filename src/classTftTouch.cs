@@ -153,13 +153,13 @@ namespace tft_board_flash_prog
             //toma el mensaje del buffer del puerto; si aún faltan bytes los espera, hasta ReadTimeout
             try
             {
-                for (int received = 0; received < 64; )
-                    received += puerto.Read(usb_rx_buffer, received, 64 - received);
+                for (int received = 0; received < USB_RX_BUFFER_LENGH; )
+                    received += puerto.Read(usb_rx_buffer, received, USB_RX_BUFFER_LENGH - received);
             }
             catch (TimeoutException)
             {
                 // No whole answer came: nothing of the previous one is left to be taken for this one.
-                Array.Clear(usb_rx_buffer, 0, 64);
+                Array.Clear(usb_rx_buffer, 0, USB_RX_BUFFER_LENGH);
             }
             // Whatever is left in the port buffer is dropped, so the next answer starts at byte 0.
             if (puerto.BytesToRead > 0)
